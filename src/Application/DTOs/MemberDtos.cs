@@ -1,0 +1,69 @@
+using System.ComponentModel.DataAnnotations;
+using MembershipPortal.Domain.Entities;
+
+namespace MembershipPortal.Application.DTOs;
+
+public class MemberDto
+{
+    public Guid Id { get; set; }
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string Email { get; set; } = "";
+    public string? PhoneNumber { get; set; }
+    public string? Address { get; set; }
+    public int MembershipTypeId { get; set; }
+    public Guid? SquadId { get; set; }
+    public Status Status { get; set; }
+    public DateTime? ExpiryDate { get; set; }
+}
+
+public class MemberDetailDto : MemberDto
+{
+    public Guid CreatedBy { get; set; }
+    public Guid? UpdatedBy { get; set; }
+    public List<PaymentDto> Payments { get; set; } = new();
+}
+
+public class PaymentDto
+{
+    public Guid Id { get; set; }
+    public decimal Amount { get; set; }
+    public Status Status { get; set; }
+    public string? Reference { get; set; }
+    public string? RejectionReason { get; set; }
+}
+
+public class CreateMemberDto
+{
+    [Required]
+    public string FirstName { get; set; } = "";
+
+    [Required]
+    public string LastName { get; set; } = "";
+
+    [Required, EmailAddress]
+    public string Email { get; set; } = "";
+
+    public string? PhoneNumber { get; set; }
+    public string? Address { get; set; }
+    public int MembershipTypeId { get; set; }
+    public Guid? SquadId { get; set; }
+}
+
+public class UpdateMemberDto : CreateMemberDto;
+
+public class ImportResultDto
+{
+    public int TotalRows { get; set; }
+    public int ImportedCount { get; set; }
+    public List<string> Errors { get; set; } = new();
+}
+
+public class MemberLabelPrintingDto
+{
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string? Address { get; set; }
+    public string MembershipTypeName { get; set; } = "";
+    public DateTime? ExpiryDate { get; set; }
+}
