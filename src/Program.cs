@@ -16,8 +16,10 @@ builder.Services.AddControllers()
 builder.Services.AddDbContext<AppDbContext>(o =>
     o.UseSqlite(builder.Configuration.GetConnectionString("DefaultConnection")));
 builder.Services.AddScoped<IMembershipTypeService, MembershipTypeService>();
+builder.Services.AddScoped<IMemberService, MemberService>();
+builder.Services.AddScoped<ISquadService, SquadService>();
+builder.Services.AddScoped<IExcelService, ExcelService>();
 
-// Tokens come from the sign-in service (stubs/token stands in for it), signed with Jwt:Key.
 var jwt = builder.Configuration.GetSection("Jwt");
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
@@ -27,12 +29,9 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!))
     });
 
-// Every policy a controller names requires a Permission claim of that same value.
 builder.Services.AddAuthorization(o =>
 {
-    var policies = typeof(Program).Assembly.GetTypes().SelectMany(t => t.GetMethods())
-        .SelectMany(m => m.GetCustomAttributes<AuthorizeAttribute>()).Select(a => a.Policy).OfType<string>();
-    foreach (var policy in policies.Distinct())
+    foreach (var policy in Program.Policies)
     {
         o.AddPolicy(policy, p => p.RequireClaim("Permission", policy));
     }
@@ -45,7 +44,12 @@ using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
 }
 
-app.UseAuthentication();
-app.UseAuthorization();
 app.MapControllers();
 app.Run();
+
+public partial class Program
+{
+    // Every policy a controller names; each requires a Permission claim of that same value.
+    public static readonly string[] Policies = typeof(Program).Assembly.GetTypes().SelectMany(t => t.GetMethods())
+        .SelectMany(m => m.GetCustomAttributes<AuthorizeAttribute>()).Select(a => a.Policy!).Distinct().ToArray();
+}

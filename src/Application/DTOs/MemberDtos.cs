@@ -24,13 +24,9 @@ public class MemberDetailDto : MemberDto
     public List<PaymentDto> Payments { get; set; } = new();
 }
 
-public class PaymentDto
+public record PaymentDto(Guid Id, decimal Amount, Status Status, string? Reference, string? RejectionReason)
 {
-    public Guid Id { get; set; }
-    public decimal Amount { get; set; }
-    public Status Status { get; set; }
-    public string? Reference { get; set; }
-    public string? RejectionReason { get; set; }
+    public static PaymentDto From(PaymentTransaction p) => new(p.Id, p.Amount, p.Status, p.Reference, p.RejectionReason);
 }
 
 public class CreateMemberDto
@@ -59,11 +55,24 @@ public class ImportResultDto
     public List<string> Errors { get; set; } = new();
 }
 
-public class MemberLabelPrintingDto
+public record MemberLabelPrintingDto(
+    string FirstName, string LastName, string? Address, string MembershipTypeName, DateTime? ExpiryDate);
+
+public record MembershipRenewalDto(
+    Guid Id, Guid MemberId, string MemberName, int MembershipTypeId, Status Status, PaymentDto Payment);
+
+public class CreateMembershipRenewalDto
 {
-    public string FirstName { get; set; } = "";
-    public string LastName { get; set; } = "";
-    public string? Address { get; set; }
-    public string MembershipTypeName { get; set; } = "";
-    public DateTime? ExpiryDate { get; set; }
+    public Guid MemberId { get; set; }
+    public int MembershipTypeId { get; set; }
+}
+
+public class UpdateMembershipRenewalDto
+{
+    public int MembershipTypeId { get; set; }
+
+    [Range(0, double.MaxValue)]
+    public decimal Amount { get; set; }
+
+    public string? Reference { get; set; }
 }

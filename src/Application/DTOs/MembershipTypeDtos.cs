@@ -2,15 +2,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace MembershipPortal.Application.DTOs;
 
-public class MembershipTypeDto
-{
-    public int Id { get; set; }
-    public string Name { get; set; } = "";
-    public string? Description { get; set; }
-    public decimal Fee { get; set; }
-    public int DurationInMonths { get; set; }
-    public bool IsActive { get; set; }
-}
+public record MembershipTypeDto(int Id, string Name, string? Description, decimal Fee, int DurationInMonths, bool IsActive);
 
 public class CreateMembershipTypeDto
 {

@@ -25,9 +25,6 @@ public interface IMemberService
 
 public interface ISquadService
 {
-    /// <summary>
-    /// The squad a portal user works in, or null when UserSquads sets none.
-    /// </summary>
     Task<Guid?> GetUserSquadAsync(Guid userId);
 }
 

@@ -1,8 +1,6 @@
 namespace MembershipPortal.Domain.Entities;
 
-/// <summary>
-/// The state of a registration, a renewal or a payment.
-/// </summary>
+// Pending, the default, is how a member, a renewal and a payment start.
 public enum Status
 {
     Pending,
@@ -26,9 +24,6 @@ public class Squad
     public string Name { get; set; } = "";
 }
 
-/// <summary>
-/// The squad a portal user works in; UserId is the key.
-/// </summary>
 public class UserSquad
 {
     public Guid UserId { get; set; }
@@ -68,9 +63,7 @@ public class MembershipRenewal
     public PaymentTransaction Payment { get; set; } = null!;
 }
 
-/// <summary>
-/// A payment of a member: the registration payment has no MembershipRenewalId.
-/// </summary>
+// The registration payment has no MembershipRenewalId.
 public class PaymentTransaction
 {
     public Guid Id { get; set; }
@@ -83,14 +76,12 @@ public class PaymentTransaction
     public Guid? ProcessedBy { get; set; }
     public DateTime CreatedAt { get; set; }
 
-    /// <summary>
-    /// Settles a Pending payment: Approved by a user, or Rejected with a reason.
-    /// </summary>
-    public void Process(Status status, Guid? processedBy, string? rejectionReason = null)
+    // Settles this Pending payment, named by the caller: Approved by a user, or Rejected with a reason.
+    public void Process(Guid id, Status status, Guid? processedBy, string? rejectionReason = null)
     {
-        if (Status != Status.Pending)
+        if (Id != id || Status != Status.Pending)
         {
-            throw new InvalidOperationException("Payment is not pending.");
+            throw new InvalidOperationException($"Payment {id} is not pending here.");
         }
 
         Status = status;

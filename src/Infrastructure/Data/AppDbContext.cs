@@ -3,12 +3,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace MembershipPortal.Infrastructure.Data;
 
-public class AppDbContext : DbContext
+public class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(options)
 {
-    public AppDbContext(DbContextOptions<AppDbContext> options) : base(options)
-    {
-    }
-
     public DbSet<Member> Members => Set<Member>();
     public DbSet<MembershipType> MembershipTypes => Set<MembershipType>();
     public DbSet<MembershipRenewal> MembershipRenewals => Set<MembershipRenewal>();

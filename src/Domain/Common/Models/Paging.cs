@@ -12,3 +12,11 @@ public class QueryParameters
 
     public string? SearchTerm { get; set; }
 }
+
+public class PagedResult<T>
+{
+    public List<T> Items { get; set; } = new();
+    public int TotalCount { get; set; }
+    public int PageNumber { get; set; }
+    public int PageSize { get; set; }
+}
