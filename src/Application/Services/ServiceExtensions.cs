@@ -26,9 +26,9 @@ public static class ServiceExtensions
     {
         foreach (var property in typeof(T).GetProperties().Where(p => p.CanWrite))
         {
-            if (source.GetType().GetProperty(property.Name)?.PropertyType == property.PropertyType)
+            if (source.GetType().GetProperty(property.Name) is { } from && from.PropertyType == property.PropertyType)
             {
-                property.SetValue(target, source.GetType().GetProperty(property.Name)!.GetValue(source));
+                property.SetValue(target, from.GetValue(source));
             }
         }
 
