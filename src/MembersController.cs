@@ -58,6 +58,7 @@ public class MembersController : ControllerBase
             var member = await _memberService.GetMemberByIdAsync(id);
 
             if (member == null) return NotFound();
+            if (await UserSquadAsync() is { } squadId && member.SquadId != squadId) return NotFound();
 
             return Ok(member);
         }
@@ -179,7 +180,7 @@ public class MembersController : ControllerBase
     {
         try
         {
-             var content = await _excelService.ExportMembersToExcelAsync(request);
+             var content = await _excelService.ExportMembersToExcelAsync(request, await UserSquadAsync());
              var fileName = $"Members_List_{DateTime.Now:yyyyMMddHHmmss}.xlsx";
              var contentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
              
@@ -263,7 +264,7 @@ public class MembersController : ControllerBase
     {
         try
         {
-            var members = await _memberService.GetMembersForLabelPrintingAsync(request);
+            var members = await _memberService.GetMembersForLabelPrintingAsync(request, await UserSquadAsync());
 
             return Ok(members);
         }
@@ -273,4 +274,8 @@ public class MembersController : ControllerBase
             return StatusCode(500, "Internal server error");
         }
     }
+
+    // As in GetMembers: the squad that limits a user without role Admin.
+    private async Task<Guid?> UserSquadAsync() => User.IsInRole("Admin") ? null
+        : await _squadService.GetUserSquadAsync(Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? ""));
 }

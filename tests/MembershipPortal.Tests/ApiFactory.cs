@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace MembershipPortal.Tests;
 
-// The real Program on a SQLite file of its own; each test class gets one.
 public class ApiFactory : WebApplicationFactory<Program>
 {
     private readonly string _database = Path.Combine(Path.GetTempPath(), $"membership-{Guid.NewGuid()}.db");
@@ -18,7 +17,6 @@ public class ApiFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={_database}");
 
-    // A token from stubs/token, the sign-in service's stand-in.
     public HttpClient ClientFor(Guid user, string? role, params string[] permissions)
     {
         var script = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/token");

@@ -31,18 +31,23 @@ public class MembersTests(ApiFactory factory) : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task List_SearchesNames_AndLimitsNonAdminToTheirSquad()
+    public async Task ListGetLabelsAndExport_SearchNames_AndLimitNonAdminToTheirSquad()
     {
-        var (typeId, _) = await MemberAsync(_client, "outsider@example.com");
+        var (typeId, outsider) = await MemberAsync(_client, "outsider@example.com");
         var (squad, staff) = (Guid.NewGuid(), Guid.NewGuid());
         var db = factory.Db();
         db.AddRange(new Squad { Id = squad, Name = "North" }, new UserSquad { UserId = staff, SquadId = squad });
         db.SaveChanges();
-        await Post("north@example.com", typeId, squad);
+        await _client.PutAsync(PaymentUrl(await Post("north@example.com", typeId, squad).Json(), "approve"), null);
 
         Assert.Equal("1", await _client.GetAsync("api/Members?SearchTerm=outsider").Text("totalCount"));
-        var page = await factory.ClientFor(staff, "Staff", Program.Policies).GetAsync("api/Members").Json();
+        var client = factory.ClientFor(staff, "Staff", Program.Policies);
+        var page = await client.GetAsync("api/Members").Json();
         Assert.Equal(("1", "north@example.com"), (page.Text("totalCount"), page.GetProperty("items")[0].Text("email")));
+        Assert.Equal(HttpStatusCode.NotFound, await client.GetAsync($"api/Members/{outsider.Text("id")}").Status());
+        Assert.Equal("1", await client.GetAsync("api/Members/label-printing").Text("totalCount"));
+        var sheet = new XLWorkbook(new MemoryStream(await client.GetByteArrayAsync("api/Members/export"))).Worksheet(1);
+        Assert.Equal(["Email", "north@example.com"], sheet.Column(4).CellsUsed().Select(c => c.GetString()));
     }
 
     [Fact]
@@ -75,15 +80,6 @@ public class MembersTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var labels = await _client.GetAsync("api/Members/label-printing?PageSize=100").Text("items");
         Assert.Contains("approved\",\"lastName\":\"Lovelace\",\"address\":null,\"membershipTypeName\":\"Gold", labels);
         Assert.DoesNotContain("rejected", labels);
-    }
-
-    [Fact]
-    public async Task Export_WritesAHeaderAndTheListedMembers()
-    {
-        await MemberAsync(_client, "exported@example.com");
-        var content = await _client.GetByteArrayAsync("api/Members/export?SearchTerm=exported");
-        var sheet = new XLWorkbook(new MemoryStream(content)).Worksheet(1);
-        Assert.Equal(("Email", "exported@example.com"), (sheet.Cell(1, 4).GetString(), sheet.Cell(2, 4).GetString()));
     }
 
     [Fact]

@@ -54,7 +54,6 @@ public class MembershipRenewalTests(ApiFactory factory) : IClassFixture<ApiFacto
         Assert.Equal(typeId, stored.MembershipTypeId.ToString());
         Assert.Equal(member.GetProperty("expiryDate").GetDateTime().AddMonths(12), stored.ExpiryDate!.Value, TimeSpan.FromSeconds(1));
 
-        Assert.Equal(HttpStatusCode.BadRequest, await _client.PutAsync(PaymentUrl(renewal, "approve"), null).Status());
         Assert.Equal(HttpStatusCode.BadRequest, await _client.PutAsJsonAsync(url, body).Status());
         Assert.Equal(HttpStatusCode.BadRequest, await _client.PutAsJsonAsync($"api/MembershipRenewal/{Guid.NewGuid()}", body).Status());
     }

@@ -20,7 +20,7 @@ public interface IMemberService
     Task<bool> DeleteMemberByIdAsync(Guid id);
     Task<MemberDetailDto> ApproveRegistrationAsync(Guid id, Guid paymentTransactionId, Guid processedBy);
     Task<MemberDetailDto> RejectRegistrationAsync(Guid id, Guid paymentTransactionId, string reason);
-    Task<PagedResult<MemberLabelPrintingDto>> GetMembersForLabelPrintingAsync(QueryParameters request);
+    Task<PagedResult<MemberLabelPrintingDto>> GetMembersForLabelPrintingAsync(QueryParameters request, Guid? squadId);
 }
 
 public interface ISquadService
@@ -31,7 +31,7 @@ public interface ISquadService
 public interface IExcelService
 {
     Task<ImportResultDto> ImportMembersFromExcelAsync(Stream stream, Guid createdBy);
-    Task<byte[]> ExportMembersToExcelAsync(QueryParameters request);
+    Task<byte[]> ExportMembersToExcelAsync(QueryParameters request, Guid? squadId);
 }
 
 public interface IMembershipRenewalService

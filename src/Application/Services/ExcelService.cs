@@ -45,10 +45,10 @@ public class ExcelService(IMemberService memberService) : IExcelService
         return result;
     }
 
-    // The members that the member list returns for the same query, under a header row.
-    public async Task<byte[]> ExportMembersToExcelAsync(QueryParameters request)
+    // The members that the member list returns for the same query and squad, under a header row.
+    public async Task<byte[]> ExportMembersToExcelAsync(QueryParameters request, Guid? squadId)
     {
-        var members = await memberService.GetAllMembersAsync(request, null);
+        var members = await memberService.GetAllMembersAsync(request, squadId);
         using var workbook = new XLWorkbook();
         workbook.AddWorksheet("Members").Cell(1, 1).InsertTable(members.Items);
         using var content = new MemoryStream();

@@ -60,8 +60,9 @@ public class MemberService(AppDbContext context) : IMemberService
         return ToDetail(member);
     }
 
-    public Task<PagedResult<MemberLabelPrintingDto>> GetMembersForLabelPrintingAsync(QueryParameters request) =>
-        Search(request).Include(m => m.MembershipType).Where(m => m.Status == Status.Approved)
+    public Task<PagedResult<MemberLabelPrintingDto>> GetMembersForLabelPrintingAsync(QueryParameters request, Guid? squadId) =>
+        Search(request).Include(m => m.MembershipType)
+            .Where(m => m.Status == Status.Approved && (squadId == null || m.SquadId == squadId))
             .ToPagedResultAsync(request,
                 m => new MemberLabelPrintingDto(m.FirstName, m.LastName, m.Address, m.MembershipType.Name, m.ExpiryDate));
 

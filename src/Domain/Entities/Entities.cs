@@ -1,6 +1,5 @@
 namespace MembershipPortal.Domain.Entities;
 
-// Pending, the default, is how a member, a renewal and a payment start.
 public enum Status
 {
     Pending,
