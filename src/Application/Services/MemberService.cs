@@ -10,8 +10,7 @@ namespace MembershipPortal.Application.Services;
 public class MemberService(AppDbContext context) : IMemberService
 {
     public Task<PagedResult<MemberDto>> GetAllMembersAsync(QueryParameters request, Guid? squadId) =>
-        Search(request).Where(m => squadId == null || m.SquadId == squadId)
-            .ToPagedResultAsync(request, m => m.CopyTo(new MemberDto()));
+        Search(request, squadId).ToPagedResultAsync(request, m => m.CopyTo(new MemberDto()));
 
     public async Task<MemberDetailDto?> GetMemberByIdAsync(Guid id) =>
         await LoadAsync(id) is { } member ? ToDetail(member) : null;
@@ -61,13 +60,12 @@ public class MemberService(AppDbContext context) : IMemberService
     }
 
     public Task<PagedResult<MemberLabelPrintingDto>> GetMembersForLabelPrintingAsync(QueryParameters request, Guid? squadId) =>
-        Search(request).Include(m => m.MembershipType)
-            .Where(m => m.Status == Status.Approved && (squadId == null || m.SquadId == squadId))
+        Search(request, squadId).Include(m => m.MembershipType).Where(m => m.Status == Status.Approved)
             .ToPagedResultAsync(request,
                 m => new MemberLabelPrintingDto(m.FirstName, m.LastName, m.Address, m.MembershipType.Name, m.ExpiryDate));
 
-    private IQueryable<Member> Search(QueryParameters request) =>
-        context.Members
+    private IQueryable<Member> Search(QueryParameters request, Guid? squadId) =>
+        context.Members.Where(m => squadId == null || m.SquadId == squadId)
             .Where(m => request.SearchTerm == null || m.FirstName.Contains(request.SearchTerm) ||
                         m.LastName.Contains(request.SearchTerm) || m.Email.Contains(request.SearchTerm))
             .OrderBy(m => m.LastName).ThenBy(m => m.FirstName);
