@@ -30,12 +30,12 @@ public class MembersController : ControllerBase
     {
         try
         {
-            var adminId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
+            var userId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
             var roles = User.FindAll(System.Security.Claims.ClaimTypes.Role).Select(c => c.Value).ToList();
             Guid? userSquadId = null;
             if (!roles.Contains("Admin"))
             {
-                userSquadId = await _squadService.GetUserSquadAsync(adminId);
+                userSquadId = await _squadService.GetUserSquadAsync(userId);
             }
             
             var members = await _memberService.GetAllMembersAsync(request, userSquadId);
@@ -80,9 +80,9 @@ public class MembersController : ControllerBase
                 return BadRequest(ModelState);
             }
 
-            var adminId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
+            var userId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
             
-            var result = await _memberService.UpdateMemberAsync(id, requestDto, adminId);
+            var result = await _memberService.UpdateMemberAsync(id, requestDto, userId);
 
             return Ok(result);
         }
@@ -112,8 +112,8 @@ public class MembersController : ControllerBase
                 return BadRequest(ModelState);
             }
 
-            var adminId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
-            var result = await _memberService.CreateMemberAsync(request, adminId);
+            var userId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
+            var result = await _memberService.CreateMemberAsync(request, userId);
 
             return CreatedAtAction(nameof(GetMember), new { id = result.Id }, result);
         }
@@ -162,9 +162,9 @@ public class MembersController : ControllerBase
 
         try
         {
-             var adminId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
+             var userId = Guid.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "");
              await using var stream = file.OpenReadStream();
-             var result = await _excelService.ImportMembersFromExcelAsync(stream, adminId);
+             var result = await _excelService.ImportMembersFromExcelAsync(stream, userId);
              return Ok(result);
         }
         catch (Exception ex)
@@ -205,12 +205,12 @@ public class MembersController : ControllerBase
             }
             
             var userIdStr = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
-            if (string.IsNullOrEmpty(userIdStr) || !Guid.TryParse(userIdStr, out var adminId))
+            if (string.IsNullOrEmpty(userIdStr) || !Guid.TryParse(userIdStr, out var userId))
             {
                 return Unauthorized("User identifier is missing or invalid.");
             }
            
-            var result = await _memberService.ApproveRegistrationAsync(id, paymentTransactionId, adminId);
+            var result = await _memberService.ApproveRegistrationAsync(id, paymentTransactionId, userId);
             
             return Ok(result);
         }
